@@ -700,12 +700,13 @@ namespace talnoza.FilesManager
 
         /// <summary>
         /// URL predeterminada de actualización
+        /// (la variable de entorno TALNOZA_CATALOG_URL la reemplaza)
         /// </summary>
         public static string URL_Catalog
         {
             get 
             {
-                return "https://win.talnoza.example/catalog/";
+                return Environment.GetEnvironmentVariable("TALNOZA_CATALOG_URL") ?? "https://win.talnoza.example/catalog/";
             }
         }
 

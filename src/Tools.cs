@@ -530,36 +530,30 @@ namespace talnoza.FilesManager
                 return;
             Dictionary<string, string> d = new Dictionary<string, string>();
             
-            string s;
-            foreach( string s2 in libs)
+            foreach( string s in libs)
             {
-                s = s2;
                 if (!d.ContainsKey(Path.GetFileName(s).ToLower())) d.Add(Path.GetFileName(s).ToLower(), s);
             }
             libs.Clear();
-            foreach (string s2 in reg)
+            foreach (string s in reg)
             {
-                s = s2;
                 libs.Add(Path.Combine(getPathRoot(repoId), s));
             }
             HashSet<string> hs = new HashSet<string>();
             foreach(KeyValuePair<string,string> kv in d)
             {
-                foreach(string s2 in reg)
+                foreach(string s in reg)
                 {
-                    s = s2;
                     if (s.ToLower() == kv.Key) if (!hs.Contains(kv.Key)) hs.Add(kv.Key);
                 }
-                foreach (string s2 in unReg)
+                foreach (string s in unReg)
                 {
-                    s = s2;
                     if (s.ToLower() == kv.Key) if (!hs.Contains(kv.Key)) hs.Add(kv.Key);
                 }
             }
 
-            foreach (string s2 in hs)
+            foreach (string s in hs)
             {
-                s = s2;
                 if (d.ContainsKey(s)) d.Remove(s);
             }
             foreach (KeyValuePair<string, string> kv in d)

@@ -957,10 +957,10 @@ namespace talnoza.FilesManager
         /// <param name="zipFile"></param>
         public static void ZIP(string[] files, string zipFile)
         {
-            ZipFile zipFile2 = new ZipFile();
-            zipFile2.AddFiles(files, "");
-            zipFile2.Save(zipFile);
-            zipFile2.Dispose();
+            ZipFile zip = new ZipFile();
+            zip.AddFiles(files, "");
+            zip.Save(zipFile);
+            zip.Dispose();
         }
 
         /// <summary>
@@ -970,14 +970,13 @@ namespace talnoza.FilesManager
         /// <param name="folder"></param>
         public static void UnZIP(string zipFile, string folder)
         {
-            ZipFile zipFile2 = new ZipFile();
-            zipFile2 = ZipFile.Read(zipFile);
-            foreach (ZipEntry e in zipFile2)
+            ZipFile zip = ZipFile.Read(zipFile);
+            foreach (ZipEntry e in zip)
             {
                 CombineInside(folder, e.FileName);
                 e.Extract(folder, ExtractExistingFileAction.OverwriteSilently);
             }
-            zipFile2.Dispose();
+            zip.Dispose();
         }
 
         /// <summary>

@@ -99,8 +99,8 @@ namespace talnoza.FilesManager
 
         private static void setInfoUpdate(string repoId,string text)
         {
-            string idCommand = "Registro de actualización de archivos completada**\r\n" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\r\n\r\n" + text;
-            File.WriteAllText(Path.Combine(getPathInstalled(repoId), "_" + Guid.NewGuid().ToString("N") + ".ok"), idCommand, Encoding.UTF8);
+            string content = "Registro de actualización de archivos completada**\r\n" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\r\n\r\n" + text;
+            File.WriteAllText(Path.Combine(getPathInstalled(repoId), "_" + Guid.NewGuid().ToString("N") + ".ok"), content, Encoding.UTF8);
         }
 
         private static PerformeActions _perform = PerformeActions.Nothing;
@@ -423,10 +423,10 @@ namespace talnoza.FilesManager
                     ClearInbox(repoId);
                     throw( new Exception("Falta el archivo: " + file.Name + " [" + file.MD5 + "]"));
                 }
-                string rt = "";
+                string folder = "";
                 try
                 {
-                    rt = UnZIP(Path.Combine(getPathInbox(repoId), file.MD5 + ".zip"));
+                    folder = UnZIP(Path.Combine(getPathInbox(repoId), file.MD5 + ".zip"));
                 }
                 catch (Exception ex)
                 {
@@ -445,7 +445,7 @@ namespace talnoza.FilesManager
                 string target = "";
                 try
                 {
-                    source = CombineInside(rt, file.Name);
+                    source = CombineInside(folder, file.Name);
                     target = CombineInside(getPathRoot(repoId), file.Name);
                 }
                 catch (Exception ex)
@@ -458,7 +458,7 @@ namespace talnoza.FilesManager
                     ClearInbox(repoId);
                     throw (new Exception("El archivo " + file.Name + " Tiene una firma no válida."));
                 }
-                int tec = 0;
+                int failures = 0;
                 do
                 {
                     try
@@ -466,16 +466,16 @@ namespace talnoza.FilesManager
                         File.Copy(source, target, true);
                         if (delegateStatus != null)
                             delegateStatus("Instalando", file.Name, cnt, tot);
-                        tec = 0;
+                        failures = 0;
                     }
                     catch (Exception)
                     {
-                        tec++;
+                        failures++;
                         if (!ShouldStopWinShell(repoId)) StopWinShell(repoId, "Actualización de componentes");
                         System.Threading.Thread.Sleep(10000);
                     }
-                } while (tec > 0 && tec < 4);
-                if (tec > 0)
+                } while (failures > 0 && failures < 4);
+                if (failures > 0)
                 {
                     accessError = true;
                     break;
@@ -565,8 +565,8 @@ namespace talnoza.FilesManager
 
         public static void StopWinShell(string repoId, string text)
         {
-            string idCommand = "Solicitud de detención**\r\n" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\r\n\r\n" + text;
-            File.WriteAllText(getStopWinShellFlagFileName(repoId), idCommand, Encoding.UTF8);
+            string content = "Solicitud de detención**\r\n" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\r\n\r\n" + text;
+            File.WriteAllText(getStopWinShellFlagFileName(repoId), content, Encoding.UTF8);
         }
 
         public static void DeleteStopWinShellMark(string repoId)
@@ -931,8 +931,8 @@ namespace talnoza.FilesManager
             total = files.Count();
             foreach (string fileName in files)
             {
-                string md5 = FileMD5(fileName) + ".zip";
-                ZIP(new string[]{fileName}, Path.Combine(targetPath, md5));
+                string zipName = FileMD5(fileName) + ".zip";
+                ZIP(new string[]{fileName}, Path.Combine(targetPath, zipName));
                 actual++;
                 if (eventDelegate != null)
                     eventDelegate("Empaquetando",Path.GetFileName(fileName),actual, total);

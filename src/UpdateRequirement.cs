@@ -34,38 +34,38 @@ namespace talnoza.FilesManager
         /// checksum ab12 and also marks it for registering.
         /// </summary>
         public void AddFile(String fileLine) {
-            String fn="", h="";
+            String fileName="", md5="";
             Boolean isForRegister=false, isForUnregister = false;
 
             if (fileLine.Contains(':'))
             {
                 // Only the text before the first ':' and between the first and second ':' is kept,
                 // so any further ':' in the line is dropped.
-                fn = fileLine.Split(':')[0];
-                h = fileLine.Split(':')[1];
+                fileName = fileLine.Split(':')[0];
+                md5 = fileLine.Split(':')[1];
             }
             else
-                fn = fileLine;
+                fileName = fileLine;
 
-            if (fn.Contains('>')) {
-                fn = fn.Replace(">", "");
+            if (fileName.Contains('>')) {
+                fileName = fileName.Replace(">", "");
                 isForRegister = true;
             }
 
-            if (fn.Contains('<')) {
-                fn = fn.Replace("<", "");
+            if (fileName.Contains('<')) {
+                fileName = fileName.Replace("<", "");
                 isForUnregister = true;
             }
             
             if (isForRegister)
-                AddForRegister(fn);
+                AddForRegister(fileName);
 
             // A '<' line goes only to the unregister list and never becomes a required file, so
             // its checksum is ignored.
             if (isForUnregister == false)
-               AddFile(fn, h);
+               AddFile(fileName, md5);
             else 
-                AddForUnregister(fn);
+                AddForUnregister(fileName);
         }
 
         public void AddLines(String[] lines) {
@@ -176,13 +176,13 @@ namespace talnoza.FilesManager
         /// </summary>
         public static UpdateRequirement LoadFromFile(String file)
         {
-            String[] x = File.ReadAllLines(file);
-            UpdateRequirement y = new UpdateRequirement();
-            foreach (String k in x)
-                if (!String.IsNullOrWhiteSpace(k))
-                    y.AddFile(k);
+            String[] lines = File.ReadAllLines(file);
+            UpdateRequirement result = new UpdateRequirement();
+            foreach (String line in lines)
+                if (!String.IsNullOrWhiteSpace(line))
+                    result.AddFile(line);
 
-            return y;
+            return result;
         }
 
         /// <summary>
@@ -208,19 +208,19 @@ namespace talnoza.FilesManager
             if (!ValidateAllWithMD5())
                 throw new Exception("No se puede guardar un archivo de requerimiento de archivos si no se cuenta con todas las firmas.");
 
-            StringBuilder x = new StringBuilder();
+            StringBuilder text = new StringBuilder();
             foreach (FileRequired f in _requiredFiles)
             {
-                String y = f.Name+":"+f.MD5;
+                String line = f.Name+":"+f.MD5;
                 if (IsForRegister(f.Name))
-                    y = ">" + y;
-                x.AppendLine(y);
+                    line = ">" + line;
+                text.AppendLine(line);
             }
             
-            foreach (String z in _unregisterFiles)
-                x.AppendLine("<" + z);
+            foreach (String fileName in _unregisterFiles)
+                text.AppendLine("<" + fileName);
 
-            File.WriteAllText(file, x.ToString(), Encoding.UTF8);
+            File.WriteAllText(file, text.ToString(), Encoding.UTF8);
         }
 
     }

@@ -117,7 +117,7 @@ namespace talnoza.FilesManager
         }
 
         /// <summary>
-        /// Indica que acción se estación realizando.
+        /// Indica qué acción se está realizando.
         /// </summary>
         public static PerformeActions Perform 
         {
@@ -308,9 +308,9 @@ namespace talnoza.FilesManager
                 }
             foreach (string fileName in removeOnly)
                 requirement.RemoveFile(fileName);
-            files mm = files.LoadFromFile(masterFile);
+            files master = files.LoadFromFile(masterFile);
             foreach (FileRequired file in requirement.requiredFiles)
-                requirement.AddFile(file.Name, mm.getFileByName(file.Name).md5);
+                requirement.AddFile(file.Name, master.getFileByName(file.Name).md5);
         }
         public static void setNoAction()
         {
@@ -484,7 +484,7 @@ namespace talnoza.FilesManager
             _perform = PerformeActions.Nothing;
             if (accessError)
             {
-                //Reintentar más tarde hasta que todo se hade forma exitosa.
+                //Reintentar más tarde hasta que todo se haga de forma exitosa.
                 throw (new Exception("No se pudo completar el proceso, puede que deba cerrar todas las aplicaciones o reiniciar el equipo.\r\n\r\nSe intentará continuar la próxima vez que inicie Talnoza Windows Agent"));
             }
             else

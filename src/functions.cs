@@ -1,6 +1,6 @@
 using System;
 using System.Xml.Serialization;
-using global::System.CodeDom.Compiler;
+using System.CodeDom.Compiler;
 
 namespace talnoza.FilesManager {
 	/// <summary>

@@ -52,7 +52,7 @@ namespace talnoza.FilesManager
                     if (File.Exists(fileSelected))
                     {
                         string result = File.ReadAllText(fileSelected);
-                        File.Move(fileSelected, Path.Combine(getPathCommands(repoId), Path.GetFileNameWithoutExtension(fileSelected) + ".doit")); 
+                        File.Move(fileSelected, Path.Combine(getPathCommands(repoId), Path.GetFileNameWithoutExtension(fileSelected) + ".doit"), true); 
                         return result;
                     }
             }
@@ -452,7 +452,7 @@ namespace talnoza.FilesManager
                 {
                     Abort(repoId, ex);
                 }
-                if (FileMD5(source).Trim().ToLower() != file.MD5.Trim().ToLower())
+                if (!File.Exists(source) || FileMD5(source).Trim().ToLower() != file.MD5.Trim().ToLower())
                 {
                     File.Delete(Path.Combine(getPathInbox(repoId), file.MD5 + ".zip"));
                     ClearInbox(repoId);

@@ -155,6 +155,12 @@ namespace talnoza.FilesManager.Tests
             Assert.Equal("primero", Tools.PopCommand(repo));
             Assert.Equal("segundo", Tools.PopCommand(repo));
             Assert.Null(Tools.PopCommand(repo));
+
+            Tools.PushCommand(repo, "repetido", "id");
+            Assert.Equal("repetido", Tools.PopCommand(repo));
+            Tools.PushCommand(repo, "otra vez", "id");
+            Assert.Equal("otra vez", Tools.PopCommand(repo));
+            Assert.Null(Tools.PopCommand(repo));
         }
 
         [Fact]
@@ -284,6 +290,22 @@ namespace talnoza.FilesManager.Tests
 
             Assert.Contains("firma no válida", ex.Message);
             Assert.False(File.Exists(zip));
+            Assert.Equal(Pending.Nothing, Tools.ThereAreAnyPending(repo));
+        }
+
+        [Fact]
+        public void ZipWithoutTheFileIsRefusedAndLeavesNothingRunning()
+        {
+            string md5 = Tools.FileMD5(Put(published, "a.dll", "A"));
+            string zip = Path.Combine(Tools.getPathInbox(repo), md5 + ".zip");
+            Tools.ZIP(new[] { Put(work, "otro.dll", "A") }, zip);
+            UpdateRequirement request = new UpdateRequirement();
+            request.AddFile("a.dll", md5);
+            request.SaveAs(Tools.getRequestApplyFileName(repo));
+
+            Assert.Throws<Exception>(() => Tools.End_InstallOrUpdate(repo));
+
+            Assert.Equal(PerformeActions.Nothing, Tools.Perform);
             Assert.Equal(Pending.Nothing, Tools.ThereAreAnyPending(repo));
         }
     }

@@ -69,7 +69,7 @@ namespace talnoza.FilesManager
                 idCommand = Guid.NewGuid().ToString("N") + ".cmd";
             else
                 idCommand = idCmd + ".cmd";
-            if (File.Exists(idCommand)) File.Delete(idCommand);
+            if (File.Exists(Path.Combine(getPathCommands(repoId), idCommand))) File.Delete(Path.Combine(getPathCommands(repoId), idCommand));
             File.WriteAllText(Path.Combine(getPathCommands(repoId), idCommand),cmd,Encoding.UTF8);
         }
 
@@ -156,6 +156,7 @@ namespace talnoza.FilesManager
             wc.DownloadFile(URL_Catalog + productId + ".txt", tempFileName);
             List<string> lines = new List<string>();
             lines.AddRange(File.ReadAllLines(tempFileName));
+            File.Delete(tempFileName);
             List<string> deps = new List<string>();
             for(int i = lines.Count() - 1; i>=0;i--)
             {
@@ -264,6 +265,7 @@ namespace talnoza.FilesManager
             {
                 Abort(repoId, ex);
             }
+            File.Delete(tempLocal);
             /* Confirma que lo requerido sea igual o mayor a lo actual y genera la solicitud de descarga*/
             if (!File.Exists(getRequestDownloadFileName(repoId)))
             {
@@ -285,6 +287,7 @@ namespace talnoza.FilesManager
             {
                 ClearInbox(repoId);
             }
+            File.Delete(tempMaster);
         }
 
         public static void filesRequest(string masterFile, string localFile, UpdateRequirement requirement)
@@ -294,6 +297,7 @@ namespace talnoza.FilesManager
             List<string> removeOnly = new List<string>();
             Compare(masterFile, localFile, tmfile);
             filescomparation comp = filescomparation.LoadFromFile(tmfile);
+            File.Delete(tmfile);
             foreach (t_file_compare file in comp.file)
                 if (file.status == e_file.different || file.status == e_file.@new)
                     if (!hash.Contains(file.name.ToLower()))
@@ -340,11 +344,13 @@ namespace talnoza.FilesManager
                     {
                         try
                         {
-                            if (FileMD5(CombineInside(UnZIP(Path.Combine(getPathInbox(repoId), file.MD5 + ".zip")), file.Name)).Trim().ToLower() != file.MD5.Trim().ToLower())
+                            string folder = UnZIP(Path.Combine(getPathInbox(repoId), file.MD5 + ".zip"));
+                            if (FileMD5(CombineInside(folder, file.Name)).Trim().ToLower() != file.MD5.Trim().ToLower())
                             {
                                 File.Delete(Path.Combine(getPathInbox(repoId), file.MD5 + ".zip"));
                                 toDownload.Add(file.MD5);
                             }
+                            Directory.Delete(folder, true);
                         }
                         catch (Exception)
                         {
@@ -475,6 +481,7 @@ namespace talnoza.FilesManager
                         System.Threading.Thread.Sleep(10000);
                     }
                 } while (failures > 0 && failures < 4);
+                Directory.Delete(folder, true);
                 if (failures > 0)
                 {
                     accessError = true;
@@ -716,6 +723,7 @@ namespace talnoza.FilesManager
                 WebClient wc = new WebClient();
                 wc.DownloadFile(URL_Catalog + repoId + "_apps.xml", temp);
                 applications result = applications.LoadFromFile(temp);
+                File.Delete(temp);
                 return result;
             }
             catch(Exception )
@@ -970,13 +978,12 @@ namespace talnoza.FilesManager
         /// <param name="folder"></param>
         public static void UnZIP(string zipFile, string folder)
         {
-            ZipFile zip = ZipFile.Read(zipFile);
+            using ZipFile zip = ZipFile.Read(zipFile);
             foreach (ZipEntry e in zip)
             {
                 CombineInside(folder, e.FileName);
                 e.Extract(folder, ExtractExistingFileAction.OverwriteSilently);
             }
-            zip.Dispose();
         }
 
         /// <summary>

@@ -69,8 +69,9 @@ namespace talnoza.FilesManager
                 idCommand = Guid.NewGuid().ToString("N") + ".cmd";
             else
                 idCommand = idCmd + ".cmd";
-            if (File.Exists(Path.Combine(getPathCommands(repoId), idCommand))) File.Delete(Path.Combine(getPathCommands(repoId), idCommand));
-            File.WriteAllText(Path.Combine(getPathCommands(repoId), idCommand),cmd,Encoding.UTF8);
+            string commandFile = Path.Combine(getPathCommands(repoId), idCommand);
+            if (File.Exists(commandFile)) File.Delete(commandFile);
+            File.WriteAllText(commandFile,cmd,Encoding.UTF8);
         }
 
         public static DateTime? LastUpdate(string repoId)
